@@ -1,0 +1,69 @@
+namespace 软件运行平台
+{
+    using System.ComponentModel;
+    using System.Drawing;
+    using System.Windows.Forms;
+
+    /// <summary>
+    /// Plain text viewer; callers fill it through the write-only Title and Content properties.
+    /// </summary>
+    public class ShowMessage : Form
+    {
+        private IContainer components;
+        private TextBox txtContent;
+
+        public ShowMessage()
+        {
+            this.InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (this.components != null))
+            {
+                this.components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.txtContent = new TextBox();
+            base.SuspendLayout();
+            this.txtContent.Dock = DockStyle.Fill;
+            this.txtContent.Location = new Point(0, 0);
+            this.txtContent.Multiline = true;
+            this.txtContent.Name = "txtContent";
+            this.txtContent.ScrollBars = ScrollBars.Vertical;
+            this.txtContent.Size = new Size(0x1e5, 0x155);
+            this.txtContent.TabIndex = 0;
+            this.AutoScaleDimensions = new SizeF(6f, 12f);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            base.ClientSize = new Size(0x1e5, 0x155);
+            base.Controls.Add(this.txtContent);
+            base.Name = "ShowMessage";
+            base.ShowInTaskbar = false;
+            base.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = "这里显示消息的标题";
+            base.ResumeLayout(false);
+            base.PerformLayout();
+        }
+
+        public string Content
+        {
+            set
+            {
+                this.txtContent.Text = value;
+            }
+        }
+
+        public string Title
+        {
+            set
+            {
+                // Replaces the placeholder caption set in InitializeComponent.
+                base.Text = value;
+            }
+        }
+    }
+}
