@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using SoftUpdate;
+using Xunit;
+
+/// <summary>
+/// SoftUpdate.exe against the server stand-in, which serves stubs/Server/www under /down.
+/// </summary>
+public class SoftUpdateTests
+{
+    const string Down = "http://localhost:5080/down/7";
+    static readonly string Www = Path.GetFullPath(Child.Folder + "/../../../../stubs/Server/www");
+
+    static string Target(string name)
+    {
+        string target = Path.Combine(Path.GetTempPath(), "softupdate " + name);
+        if (Directory.Exists(target))
+            Directory.Delete(target, true);
+        return target;
+    }
+
+    static void List(string name, params string[] files)
+    {
+        File.WriteAllLines(Path.Combine(Child.Folder, name), files);
+    }
+
+    static (int, string) Update(string args)
+    {
+        return Child.Run(new ProcessStartInfo("mono", "SoftUpdate.exe " + args), 60);
+    }
+
+    [Fact]
+    public void U1_DownloadsTheListIntoTheTargetThenStartsItsLastFile()
+    {
+        string target = Target("u1");
+        List("u1.txt", "doc/readme.txt", "StandIn.exe");
+        var (exit, output) = Update($"{Down} {target.Replace(" ", "<jb>")} 进销存管理 u1.txt first second");
+        Assert.True(exit == 0, output);
+        string[] args = Child.Until(() => File.Exists(target + "/args.txt") ? File.ReadAllLines(target + "/args.txt") : null);
+        Assert.Equal(new[] { "first", "second" }, args);
+        Assert.Equal(File.ReadAllText(Www + "/7/doc/readme.txt"), File.ReadAllText(target + "/doc/readme.txt"));
+        Assert.False(File.Exists(Child.Folder + "/u1.txt"));
+        Assert.False(Directory.Exists(Child.Folder + "/u1"));
+    }
+
+    [Fact]
+    public void U2_ResumesAPartDownloadedFile()
+    {
+        string target = Target("u2");
+        List("u2.txt", "doc/readme.txt", "StandIn.exe");
+        Directory.CreateDirectory(Child.Folder + "/u2");
+        File.WriteAllText(Child.Folder + "/u2/readme.txt.jb", "resume");
+        var (exit, output) = Update($"{Down} {target.Replace(" ", "<jb>")} 进销存管理 u2.txt");
+        Assert.True(exit == 0, output);
+        byte[] served = File.ReadAllBytes(Www + "/7/doc/readme.txt");
+        // Only the bytes after the part already there were asked for.
+        Assert.Equal(System.Text.Encoding.ASCII.GetBytes("resume").Concat(served.Skip(6)), File.ReadAllBytes(target + "/doc/readme.txt"));
+    }
+
+    /// <summary>
+    /// Starts SoftUpdate's Main on a list whose first file the server lacks until it is made, so
+    /// the download stays at that file, retrying.
+    /// </summary>
+    static SoftDownload StartOnMissingFile(string target, string list)
+    {
+        List(list, "later.dat", "StandIn.exe");
+        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { Down, target.Replace(" ", "<jb>"), "进销存管理", list });
+        SoftDownload form = Child.Form<SoftDownload>();
+        Child.Until(() => Child.On(form, () => Child.Field<TextBox>(form, "txt显示出错信息").Text.Contains("404")));
+        return form;
+    }
+
+    [Fact]
+    public void U3_PauseStopsTheDownloadAndContinueFinishesIt()
+    {
+        if (Child.Elsewhere()) return;
+        string target = Target("u3");
+        SoftDownload form = StartOnMissingFile(target, "u3.txt");
+        Button pause = Child.Field<Button>(form, "btn暂停下载");
+        Child.On(form, () => { pause.PerformClick(); return pause.Text; });
+        Assert.Equal("继续下载", Child.On(form, () => pause.Text));
+        try
+        {
+            File.WriteAllText(Www + "/7/later.dat", "later");
+            System.Threading.Thread.Sleep(2500);
+            Assert.False(File.Exists(target + "/later.dat"));
+            Child.Post(form, pause.PerformClick);
+            Child.Until(() => File.Exists(target + "/args.txt"));
+            Assert.Equal("later", File.ReadAllText(target + "/later.dat"));
+        }
+        finally
+        {
+            File.Delete(Www + "/7/later.dat");
+        }
+    }
+
+    [Fact]
+    public void U4_CancelClosesTheWindow()
+    {
+        if (Child.Elsewhere()) return;
+        SoftDownload form = StartOnMissingFile(Target("u4"), "u4.txt");
+        Child.Post(form, Child.Field<Button>(form, "btn取消下载").PerformClick);
+        Child.Until(() => form.IsDisposed || !Application.OpenForms.Cast<Form>().Contains(form));
+    }
+
+    [Fact]
+    public void U5_ErrorsEndOrRetry()
+    {
+        if (Child.Elsewhere()) return;
+        // Fewer than four arguments: Main ends at once, showing nothing.
+        typeof(SoftDownload).Assembly.EntryPoint.Invoke(null, new object[] { new[] { Down, "x", "y" } });
+        // A missing list file.
+        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { Down, Target("u5"), "y", "missing.txt" });
+        Assert.Equal("软件更新目录下的文件下载清单不存在", Child.Message());
+        // An unreachable server: the error line shows, and the window stays to retry.
+        List("u5.txt", "StandIn.exe");
+        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { "http://localhost:5099/down", Target("u5"), "y", "u5.txt" });
+        SoftDownload form = Child.Form<SoftDownload>();
+        TextBox error = Child.Field<TextBox>(form, "txt显示出错信息");
+        Child.Until(() => Child.On(form, () => error.Text) != "");
+        System.Threading.Thread.Sleep(1500);
+        Assert.True(form.Visible);
+        Assert.NotEqual("", Child.On(form, () => error.Text));
+    }
+}
