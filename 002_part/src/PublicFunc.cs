@@ -81,7 +81,8 @@ namespace 软件运行平台
         /// </summary>
         public static void SoftDownload(string SoftID, string SoftName, SoftMsg sm, string args)
         {
-            string PathName = SoftID.Equals("0") ? Application.StartupPath : Application.StartupPath + "\\" + SoftID;
+            // Path.Combine, not "\\": Mono reads a backslash in a command line as an escape.
+            string PathName = SoftID.Equals("0") ? Application.StartupPath : Path.Combine(Application.StartupPath, SoftID);
             string TextFile = "SoftDown" + SoftID + ".txt";
             try
             {
