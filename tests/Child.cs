@@ -98,13 +98,27 @@ public static class Child
     /// <summary>The open form of that type, once it shows.</summary>
     public static T Form<T>() where T : Form
     {
-        return Until(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible));
+        T form = Until(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible));
+        Kept(form);
+        // Returns once the UI thread is done showing it, its Load included.
+        On(form, () => true);
+        return form;
+    }
+
+    /// <summary>
+    /// Mono's finalizer of a dialog that was shown and never disposed lays out its owner on the
+    /// finalizer thread, which can end the process; the tests keep the forms they meet from it.
+    /// </summary>
+    static void Kept(Form form)
+    {
+        GC.SuppressFinalize(form);
     }
 
     /// <summary>The text of the next message box, which is then closed.</summary>
     public static string Message()
     {
         Form box = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible));
+        Kept(box);
         string text = Field<string>(box, "msgbox_text");
         box.BeginInvoke((Action)box.Close);
         Until(() => !Application.OpenForms.Cast<Form>().Contains(box));
