@@ -17,6 +17,8 @@ using Xunit;
 public static class Child
 {
     public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+    /// <summary>The project's checkout, four folders up from tests/bin/Debug/net48.</summary>
+    public static readonly string Root = Path.GetFullPath(Folder + "/../../../..");
 
     /// <summary>
     /// In the test runner: runs the calling test in a child process and returns true. In that

@@ -17,7 +17,6 @@ using 软件运行平台;
 public class PlatformTests
 {
     static readonly Assembly Platform = typeof(PublicFunc).Assembly;
-    static readonly string Root = Path.GetFullPath(Child.Folder + "/../../../..");
 
     static Login Start()
     {
@@ -107,8 +106,8 @@ public class PlatformTests
             File.Copy(Path.Combine(Child.Folder, file), Path.Combine(dir, file));
         File.Copy(Path.Combine(Child.Folder, "StandIn.exe"), www + "/0/telnovio.exe");
         File.WriteAllText(dir + "/ip.dat", "localhost:5081");
-        File.WriteAllText(dir + "/data.json", File.ReadAllText(Root + "/stubs/Server/data.json").Replace("\"1.0.0.0\"", "\"1.0.0.1\""));
-        var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Root}/stubs/Server/bin/Debug/net10.0/Server.dll\" --urls http://localhost:5081 --data data.json --www www") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
+        File.WriteAllText(dir + "/data.json", File.ReadAllText(Child.Root + "/stubs/Server/data.json").Replace("\"1.0.0.0\"", "\"1.0.0.1\""));
+        var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Child.Root}/stubs/Server/bin/Debug/net10.0/Server.dll\" --urls http://localhost:5081 --data data.json --www www") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
         try
         {
             Child.Until(() => server.StandardOutput.ReadLine().Contains("Now listening"));

@@ -12,7 +12,7 @@ using Xunit;
 public class SoftUpdateTests
 {
     const string Down = "http://localhost:5080/down/7";
-    static readonly string Www = Path.GetFullPath(Child.Folder + "/../../../../stubs/Server/www");
+    static readonly string Www = Child.Root + "/stubs/Server/www";
 
     static string Target(string name)
     {
