@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using SoftUpdate;
 using Xunit;
@@ -36,28 +38,65 @@ public class SoftUpdateTests
     public void U1_DownloadsTheListIntoTheTargetThenStartsItsLastFile()
     {
         string target = Target("u1");
-        List("u1.txt", "doc/readme.txt", "StandIn.exe");
+        List("u1.txt", "doc/readme.txt", "empty.dat", "StandIn.exe");
         var (exit, output) = Update($"{Down} {target.Replace(" ", "<jb>")} 进销存管理 u1.txt first second");
         Assert.True(exit == 0, output);
         string[] args = Child.Until(() => File.Exists(target + "/args.txt") ? File.ReadAllLines(target + "/args.txt") : null);
         Assert.Equal(new[] { "first", "second" }, args);
         Assert.Equal(File.ReadAllText(Www + "/7/doc/readme.txt"), File.ReadAllText(target + "/doc/readme.txt"));
+        Assert.Equal(0, new FileInfo(target + "/empty.dat").Length);
         Assert.False(File.Exists(Child.Folder + "/u1.txt"));
         Assert.False(Directory.Exists(Child.Folder + "/u1"));
     }
 
-    [Fact]
-    public void U2_ResumesAPartDownloadedFile()
+    /// <summary>Updates from that server with the first 6 bytes of doc/readme.txt already there.</summary>
+    static byte[] Resume(string down)
     {
         string target = Target("u2");
         List("u2.txt", "doc/readme.txt", "StandIn.exe");
         Directory.CreateDirectory(Child.Folder + "/u2");
         File.WriteAllText(Child.Folder + "/u2/readme.txt.jb", "resume");
-        var (exit, output) = Update($"{Down} {target.Replace(" ", "<jb>")} 进销存管理 u2.txt");
+        var (exit, output) = Update($"{down} {target.Replace(" ", "<jb>")} 进销存管理 u2.txt");
         Assert.True(exit == 0, output);
+        return File.ReadAllBytes(target + "/doc/readme.txt");
+    }
+
+    /// <summary>A server of the same files at localhost:5082 that ignores Range and sends each whole.</summary>
+    static HttpListener Whole()
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://localhost:5082/");
+        listener.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    byte[] file = File.ReadAllBytes(Www + context.Request.Url.AbsolutePath);
+                    context.Response.ContentLength64 = file.Length;
+                    context.Response.OutputStream.Write(file, 0, file.Length);
+                    context.Response.Close();
+                }
+            }
+            catch (Exception)
+            {
+                // Stopped.
+            }
+        }) { IsBackground = true }.Start();
+        return listener;
+    }
+
+    [Fact]
+    public void U2_ResumesAPartDownloadedFile()
+    {
         byte[] served = File.ReadAllBytes(Www + "/7/doc/readme.txt");
         // Only the bytes after the part already there were asked for.
-        Assert.Equal(System.Text.Encoding.ASCII.GetBytes("resume").Concat(served.Skip(6)), File.ReadAllBytes(target + "/doc/readme.txt"));
+        Assert.Equal(System.Text.Encoding.ASCII.GetBytes("resume").Concat(served.Skip(6)), Resume(Down));
+        // A server that ignores Range sends the whole file, which replaces the part.
+        using (HttpListener whole = Whole())
+            Assert.Equal(served, Resume("http://localhost:5082/7"));
     }
 
     /// <summary>

@@ -231,6 +231,7 @@ namespace SoftUpdate
                 return ex.Message;
             }
             RunErrorStr = "";
+            System.Net.HttpWebResponse myrp = null;
             try
             {   //重新开始连接
                 System.Net.HttpWebRequest Myrq = null;
@@ -244,7 +245,6 @@ namespace SoftUpdate
                     return ex.Message;
                 }
                 //发送请求并获取相关回应数据
-                System.Net.HttpWebResponse myrp = null;
                 try
                 {
                     myrp = (System.Net.HttpWebResponse)Myrq.GetResponse();
@@ -259,11 +259,13 @@ namespace SoftUpdate
                     //IIS5不支持HTTP1.1的Range属性，导致无法支持断点续传功能
                     if (myrp.ContentLength == StartPos)
                     {   //文件已经下载完成
+                        myrp.Close();
                         fs.Close();
                         return "";
                     }
                     else if (myrp.ContentLength < StartPos)
                     {
+                        myrp.Close();
                         fs.Close();
                         System.IO.File.Delete(StrFileName);
                         return "当前下载的文件有误，准备重新下载";
@@ -292,12 +294,17 @@ namespace SoftUpdate
                         fs.Close();
                         return ex.Message;
                     }
-
+                    if (myrp.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                    {   //服务器不支持Range，返回的是整个文件，从头重新写入
+                        fs.SetLength(0);
+                        StartPos = 0;
+                    }
                 }
 
                 long startPoint = StartPos; //循环下载时刻StartPos是值是变化着，先保存起来
                 long fileLength = myrp.ContentLength + startPoint;
-                CompletePercent = (decimal)StartPos / fileLength;
+                if (myrp.ContentLength > 0) //长度未知或为0时不计算进度
+                    CompletePercent = (decimal)StartPos / fileLength;
                 System.IO.Stream st = myrp.GetResponseStream();
                 byte[] by = new byte[1024];
                 //显示用时间相关变量
@@ -320,7 +327,8 @@ namespace SoftUpdate
                     {   //计算速度
                         dSpeed = (temp / decimal.Add((decimal)(dTimeOther - TimeOther - 10000000) / 10000000, 1));
                         DownSpeed = dSpeed;
-                        CompletePercent = (decimal)StartPos / fileLength;
+                        if (myrp.ContentLength > 0)
+                            CompletePercent = (decimal)StartPos / fileLength;
                         TimeOther = System.DateTime.Now.Ticks;
                         temp = 0;
                     }
@@ -338,6 +346,8 @@ namespace SoftUpdate
             }
             catch (Exception ex)
             {
+                if (myrp != null)
+                    myrp.Close();
                 fs.Close();
                 return ex.Message;
             }
