@@ -185,6 +185,10 @@ public class PlatformTests
         Assert.Matches(new Regex(@"^消息\(\d+\)$"), Text(main, "llabMessage"));
         Assert.Equal("zhang", PublicFunc.UserID);
         Assert.NotEqual("", PublicFunc.LoginSerial);
+        Child.Post(main, main.Close);
+        Child.Until(() => main.IsDisposed);
+        // A series without programs: an empty list.
+        With("User.dat", "A001\r\n02", () => Assert.Empty(Rows(LogIn("li", "654321"), "lvSoftware")));
     }
 
     [Fact]
@@ -297,6 +301,14 @@ public class PlatformTests
         Assert.Equal("欢迎使用", Child.On(message, () => message.Text));
         Assert.Equal("欢迎使用软件运行平台。\r\n如有问题请联系客服。", Text(message, "txtContent"));
         Child.On(main, () => main.GetType().GetMethod("GetNewMessageCount", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null));
+        Assert.Equal("消息(0)", Text(main, "llabMessage"));
+        // The timer asks on a worker thread; the count is still written on the UI thread.
+        LinkLabel label = Child.Field<LinkLabel>(main, "llabMessage");
+        int ui = Child.On(main, () => { label.Text = ""; return Thread.CurrentThread.ManagedThreadId; }), writer = 0;
+        label.TextChanged += delegate { writer = Thread.CurrentThread.ManagedThreadId; };
+        Child.On(main, () => main.GetType().GetMethod("tmrMessage_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, new object[] { null, EventArgs.Empty }));
+        Child.Until(() => writer != 0);
+        Assert.Equal(ui, writer);
         Assert.Equal("消息(0)", Text(main, "llabMessage"));
     }
 

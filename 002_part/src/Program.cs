@@ -36,7 +36,7 @@ namespace 软件运行平台
                 if (File.Exists(ipPathName))
                 {
                     StreamReader sr = new StreamReader(ipPathName, System.Text.Encoding.Default);
-                    PublicFunc.ServerIP = sr.ReadLine().Trim();
+                    PublicFunc.ServerIP = (sr.ReadLine() ?? "").Trim();
                     sr.Close();
                 }
 
@@ -101,7 +101,8 @@ namespace 软件运行平台
             if (keyAUID == null)
             {
                 keyAUID = Registry.CurrentUser.OpenSubKey("Software", true);
-                keyAUID.CreateSubKey("telnovio");
+                keyAUID.CreateSubKey("telnovio").Close();
+                keyAUID.Close();
                 keyAUID = Registry.CurrentUser.OpenSubKey("Software\\telnovio", true);
             }
 

@@ -66,6 +66,10 @@ namespace 软件运行平台
                 {
                     Service.Timeout = Timeout*1000;
                 }
+                else
+                {   //0 means the default of a new proxy, 100 s
+                    Service.Timeout = 100000;
+                }
 
                 string Result = Encoding.BigEndianUnicode.GetString(Service.SendListen(Encoding.BigEndianUnicode.GetBytes(cmdName), Encoding.BigEndianUnicode.GetBytes(paraValue)));
                 return Result;

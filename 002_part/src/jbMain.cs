@@ -23,7 +23,7 @@ namespace 软件运行平台
         /// Guards against overlapping message-count queries; set before a query starts and cleared
         /// by GetNewMessageCount once the reply arrives.
         /// </summary>
-        private bool isCheckMsg=false;
+        private volatile bool isCheckMsg=false;
 
         public jbMain()
         {
@@ -97,8 +97,8 @@ namespace 软件运行平台
                 return false;
             }
             // One row per '\n', fields split by tab: ID, name, licence status. Every row needs at
-            // least three fields. The ID is kept in Tag for later commands.
-            string[] spstr = s.Substring(2).Split(new char[] { '\n' });
+            // least three fields; empty rows are skipped. The ID is kept in Tag for later commands.
+            string[] spstr = s.Substring(2).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             this.lvSoftware.Items.Clear();
             this.lvSoftware.BeginUpdate();
             for (int i = 0; i < spstr.Length; i++)
@@ -139,7 +139,7 @@ namespace 软件运行平台
             {
                 string fileVersion = sm.SoftVersion;
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(softPath);
-                if (!versionInfo.FileVersion.Equals(fileVersion))
+                if (!fileVersion.Equals(versionInfo.FileVersion))
                 {
                     yn = true;
                 }
@@ -662,14 +662,10 @@ namespace 软件运行平台
 
         /// <summary>
         /// Runs on the UI thread from GetLoginUserSoftRunList and on a worker thread from the
-        /// timer.
+        /// timer; llabMessage is always written on the UI thread.
         /// </summary>
         private void GetNewMessageCount()
         {          
-            // Turns off, for every control in the process, the check that would throw when the
-            // worker thread writes llabMessage.Text.
-            Control.CheckForIllegalCrossThreadCalls = false;
-
             string command = "GetNewMessageCount";
             string s;
             // Makes a single attempt; the next tick retries.
@@ -677,18 +673,23 @@ namespace 软件运行平台
             // Cleared as soon as the reply is in, before parsing, so the next tick may query
             // again.
             this.isCheckMsg = false;  
+            string text;
             if (s.Substring(0, 1).Equals("0"))
             {
-                this.llabMessage.Text = "消息(Err)";
+                text = "消息(Err)";
             }
             else if (s.Substring(0, 2).Equals("10"))
             {
-                this.llabMessage.Text = "消息(Err)";
+                text = "消息(Err)";
             }
             else
             {                
-                this.llabMessage.Text = "消息(" + s.Substring(2) + ")";
+                text = "消息(" + s.Substring(2) + ")";
             }
+            if (this.InvokeRequired)
+                this.BeginInvoke(new MethodInvoker(delegate { this.llabMessage.Text = text; }));
+            else
+                this.llabMessage.Text = text;
         }
 
         private void llabMessage_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
