@@ -11,7 +11,7 @@ ROOT=$PWD
 export MONO_IOMAP=all
 PORT=5080
 WWW=$ROOT/stubs/Server/www
-PLATFORM=$ROOT/002_part/bin/Debug/net48
+PLATFORM=$ROOT/软件运行平台/bin/Debug/net48
 STANDIN=$ROOT/stubs/StandIn/bin/Debug/net48/StandIn.exe
 
 dotnet build telnovio.slnx -nologo -v q
@@ -41,7 +41,7 @@ case "$1" in
     platform)
         cd "$PLATFORM" && mono telnovio.exe ;;
     update)
-        UPDATER=$ROOT/001_SoftUpdate/bin/Debug/net48
+        UPDATER=$ROOT/SoftUpdate/bin/Debug/net48
         printf 'doc/readme.txt\nStandIn.exe\n' > "$UPDATER/demo.txt"
         cd "$UPDATER" && mono SoftUpdate.exe "http://localhost:$PORT/down/7" "${2:-/tmp/softupdate-demo}" 进销存管理 demo.txt first second ;;
     server)
