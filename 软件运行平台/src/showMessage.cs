@@ -35,11 +35,11 @@ namespace 软件运行平台
             this.txtContent.Multiline = true;
             this.txtContent.Name = "txtContent";
             this.txtContent.ScrollBars = ScrollBars.Vertical;
-            this.txtContent.Size = new Size(0x1e5, 0x155);
+            this.txtContent.Size = new Size(485, 341);
             this.txtContent.TabIndex = 0;
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(0x1e5, 0x155);
+            base.ClientSize = new Size(485, 341);
             base.Controls.Add(this.txtContent);
             base.Name = "ShowMessage";
             base.ShowInTaskbar = false;
