@@ -35,7 +35,7 @@ namespace 软件运行平台
             this.label2 = new Label();
             this.txtTradeNo = new TextBox();
             this.txtPayUrl = new TextBox();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.label1.AutoSize = true;
             this.label1.Location = new Point(12, 15);
             this.label1.Text = "订单号：";
@@ -53,17 +53,17 @@ namespace 软件运行平台
             this.txtPayUrl.Size = new Size(330, 40);
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(425, 95);
-            base.Controls.AddRange(new Control[] { this.label1, this.label2, this.txtTradeNo, this.txtPayUrl });
-            base.FormBorderStyle = FormBorderStyle.FixedDialog;
-            base.MaximizeBox = false;
-            base.MinimizeBox = false;
-            base.Name = "BuySoft";
-            base.ShowInTaskbar = false;
-            base.StartPosition = FormStartPosition.CenterParent;
+            this.ClientSize = new Size(425, 95);
+            this.Controls.AddRange(new Control[] { this.label1, this.label2, this.txtTradeNo, this.txtPayUrl });
+            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = "BuySoft";
+            this.ShowInTaskbar = false;
+            this.StartPosition = FormStartPosition.CenterParent;
             this.Text = "购买软件";
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
     }
 }

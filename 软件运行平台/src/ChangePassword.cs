@@ -44,7 +44,7 @@ namespace 软件运行平台
             this.txtNewPassword = new TextBox();
             this.btnOK = new Button();
             this.btnCancel = new Button();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.label1.AutoSize = true;
             this.label1.Location = new Point(20, 23);
             this.label1.Text = "原密码：";
@@ -78,17 +78,17 @@ namespace 软件运行平台
             this.AcceptButton = this.btnOK;
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(260, 125);
-            base.Controls.AddRange(new Control[] { this.label1, this.label2, this.txtOldPassword, this.txtNewPassword, this.btnOK, this.btnCancel });
-            base.FormBorderStyle = FormBorderStyle.FixedDialog;
-            base.MaximizeBox = false;
-            base.MinimizeBox = false;
-            base.Name = "ChangePassword";
-            base.ShowInTaskbar = false;
-            base.StartPosition = FormStartPosition.CenterParent;
+            this.ClientSize = new Size(260, 125);
+            this.Controls.AddRange(new Control[] { this.label1, this.label2, this.txtOldPassword, this.txtNewPassword, this.btnOK, this.btnCancel });
+            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = "ChangePassword";
+            this.ShowInTaskbar = false;
+            this.StartPosition = FormStartPosition.CenterParent;
             this.Text = "修改密码";
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
     }
 }

@@ -72,7 +72,7 @@ namespace 软件运行平台
             this.txtPassword = new TextBox();
             this.btnLogin = new Button();
             this.btnExit = new Button();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.label1.AutoSize = true;
             this.label1.Location = new Point(20, 23);
             this.label1.Text = "用户名：";
@@ -105,15 +105,15 @@ namespace 软件运行平台
             this.AcceptButton = this.btnLogin;
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(260, 125);
-            base.Controls.AddRange(new Control[] { this.label1, this.label2, this.txtUserID, this.txtPassword, this.btnLogin, this.btnExit });
-            base.FormBorderStyle = FormBorderStyle.FixedSingle;
-            base.MaximizeBox = false;
-            base.Name = "Login";
-            base.StartPosition = FormStartPosition.CenterScreen;
+            this.ClientSize = new Size(260, 125);
+            this.Controls.AddRange(new Control[] { this.label1, this.label2, this.txtUserID, this.txtPassword, this.btnLogin, this.btnExit });
+            this.FormBorderStyle = FormBorderStyle.FixedSingle;
+            this.MaximizeBox = false;
+            this.Name = "Login";
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "用户登录";
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
     }
 }

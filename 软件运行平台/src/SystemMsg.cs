@@ -61,7 +61,7 @@ namespace 软件运行平台
             this.lvMessage = new ListView();
             this.columnHeader1 = new ColumnHeader();
             this.columnHeader2 = new ColumnHeader();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.columnHeader1.Text = "标题";
             this.columnHeader1.Width = 250;
             this.columnHeader2.Text = "日期";
@@ -76,14 +76,14 @@ namespace 软件运行平台
             this.lvMessage.DoubleClick += new EventHandler(this.lvMessage_DoubleClick);
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(380, 220);
-            base.Controls.Add(this.lvMessage);
-            base.Name = "SystemMsg";
-            base.ShowInTaskbar = false;
-            base.StartPosition = FormStartPosition.CenterScreen;
+            this.ClientSize = new Size(380, 220);
+            this.Controls.Add(this.lvMessage);
+            this.Name = "SystemMsg";
+            this.ShowInTaskbar = false;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "系统消息";
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
     }
 }

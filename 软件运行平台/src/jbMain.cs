@@ -255,7 +255,7 @@ namespace 软件运行平台
             this.tmrMessage = new System.Windows.Forms.Timer(this.components);
             this.palBuySoft.SuspendLayout();
             this.palMemo.SuspendLayout();
-            base.SuspendLayout();
+            this.SuspendLayout();
 
             //llabMessage
             this.llabMessage.AutoSize = true;
@@ -417,23 +417,23 @@ namespace 软件运行平台
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.White;
-            base.ClientSize = new Size(434, 234);
-            base.Controls.Add(this.palMemo);
-            base.Controls.Add(this.txtAgentMsgMemo);
-            base.Controls.Add(this.palBuySoft);
-            base.Controls.Add(this.lvSoftware);
-            base.Controls.Add(this.btnChangePassword);
-            base.FormBorderStyle = FormBorderStyle.FixedSingle;
-            base.MaximizeBox = false;
-            base.Name = "jbMain";
-            base.StartPosition = FormStartPosition.CenterParent;
+            this.ClientSize = new Size(434, 234);
+            this.Controls.Add(this.palMemo);
+            this.Controls.Add(this.txtAgentMsgMemo);
+            this.Controls.Add(this.palBuySoft);
+            this.Controls.Add(this.lvSoftware);
+            this.Controls.Add(this.btnChangePassword);
+            this.FormBorderStyle = FormBorderStyle.FixedSingle;
+            this.MaximizeBox = false;
+            this.Name = "jbMain";
+            this.StartPosition = FormStartPosition.CenterParent;
             this.Text = "软件运行平台";
-            base.Load += new EventHandler(this.jbMain_Load);
+            this.Load += new EventHandler(this.jbMain_Load);
             this.palBuySoft.ResumeLayout(false);
             this.palBuySoft.PerformLayout();
             this.palMemo.ResumeLayout(false);
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
         #endregion
 

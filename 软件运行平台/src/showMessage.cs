@@ -29,7 +29,7 @@ namespace 软件运行平台
         private void InitializeComponent()
         {
             this.txtContent = new TextBox();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.txtContent.Dock = DockStyle.Fill;
             this.txtContent.Location = new Point(0, 0);
             this.txtContent.Multiline = true;
@@ -39,14 +39,14 @@ namespace 软件运行平台
             this.txtContent.TabIndex = 0;
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(485, 341);
-            base.Controls.Add(this.txtContent);
-            base.Name = "ShowMessage";
-            base.ShowInTaskbar = false;
-            base.StartPosition = FormStartPosition.CenterScreen;
+            this.ClientSize = new Size(485, 341);
+            this.Controls.Add(this.txtContent);
+            this.Name = "ShowMessage";
+            this.ShowInTaskbar = false;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "这里显示消息的标题";
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
 
         public string Content
@@ -62,7 +62,7 @@ namespace 软件运行平台
             set
             {
                 // Replaces the placeholder caption set in InitializeComponent.
-                base.Text = value;
+                this.Text = value;
             }
         }
     }
