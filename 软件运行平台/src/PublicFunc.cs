@@ -89,9 +89,7 @@ namespace 软件运行平台
                 File.WriteAllLines(Application.StartupPath + "\\" + TextFile, sm.DownFiles);
                 Process process = new Process();
                 process.StartInfo.FileName = Application.StartupPath + "\\SoftUpdate.exe";
-                process.StartInfo.Arguments = string.Concat(new string[] {
-                    sm.DownServer.Replace(" ", "<jb>"), " ", PathName.Replace(" ", "<jb>"), " ", SoftName.Replace(" ", "<jb>"), " ", TextFile, " ", args
-                }).TrimEnd();
+                process.StartInfo.Arguments = (sm.DownServer.Replace(" ", "<jb>") + " " + PathName.Replace(" ", "<jb>") + " " + SoftName.Replace(" ", "<jb>") + " " + TextFile + " " + args).TrimEnd();
                 process.Start();
             }
             catch (Exception exception)

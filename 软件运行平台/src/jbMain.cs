@@ -33,7 +33,7 @@ namespace 软件运行平台
         public bool GetLoginUserSoftRunList(string AgentUserID, string SeriesID)
         {
             string command = "IsAgentUserID";
-            string s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(new string[] { PublicFunc.UserID }), 3);
+            string s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(PublicFunc.UserID), 3);
             // The "0" test must come before the "10" test, since both start with '0'. Every reply
             // needs at least two characters for these checks.
             if (s.Substring(0, 1).Equals("0"))
@@ -66,7 +66,7 @@ namespace 软件运行平台
             }
 
             command = "GetSoftMemo";
-            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(new string[] { "0" }), 3);
+            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs("0"), 3);
             if (s.Substring(0, 1).Equals("0"))
             {
                 MessageBox.Show(s.Substring(1), "访问出错");
@@ -85,7 +85,7 @@ namespace 软件运行平台
             }
 
             command = "GetLoginUserSoftRunList";
-            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(new string[] { AgentUserID, SeriesID, PublicFunc.UserID }), 3);
+            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(AgentUserID, SeriesID, PublicFunc.UserID), 3);
             if (s.Substring(0, 1).Equals("0"))
             {
                 MessageBox.Show(s.Substring(1), "访问出错");
@@ -103,7 +103,7 @@ namespace 软件运行平台
             this.lvSoftware.BeginUpdate();
             for (int i = 0; i < spstr.Length; i++)
             {
-                string[] strArray2 = spstr[i].Split(new char[] { '\t' });
+                string[] strArray2 = spstr[i].Split('\t');
                 ListViewItem item = this.lvSoftware.Items.Add(strArray2[1]);
                 item.SubItems.Add(strArray2[2]);
                 item.Tag = strArray2[0];
@@ -117,9 +117,8 @@ namespace 软件运行平台
             // Arguments are space-separated, so spaces inside each value become "<jb>" to keep it
             // one argument. Example: "a b" becomes "a<jb>b". A fixed host name inside WebServiceIP
             // is replaced with PublicFunc.ServerIP.
-            string soft_args = string.Concat(new string[] {
-                   PublicFunc.UserID.Replace(" ", "<jb>"), " ", sm.SoftVersion.Replace(" ", "<jb>"), " ", PublicFunc.LoginSerial.Replace(" ", "<jb>"), " ", PublicFunc.AUID.Replace(" ", "<jb>"), " ", sm.WebServiceIP.Replace(" ", "<jb>").Replace("telnovio.net", PublicFunc.ServerIP), " ", SoftName.Replace(" ", "<jb>")
-               });
+            string soft_args = PublicFunc.UserID.Replace(" ", "<jb>") + " " + sm.SoftVersion.Replace(" ", "<jb>") + " " + PublicFunc.LoginSerial.Replace(" ", "<jb>") + " " + PublicFunc.AUID.Replace(" ", "<jb>")
+                + " " + sm.WebServiceIP.Replace(" ", "<jb>").Replace("telnovio.net", PublicFunc.ServerIP) + " " + SoftName.Replace(" ", "<jb>");
             string startFile = sm.StartFile;
             string softDir = Application.StartupPath + @"\" + SoftID;
             string softPath = softDir + @"\" + startFile;
@@ -443,7 +442,7 @@ namespace 软件运行平台
             password.ShowDialog();
             if (password.OK)
             {
-                string s = RequestReturn.SocketCommandRetry("ChangePassword", PublicFunc.CreateArgs(new string[] { PublicFunc.UserID, password.Args }), 3);
+                string s = RequestReturn.SocketCommandRetry("ChangePassword", PublicFunc.CreateArgs(PublicFunc.UserID, password.Args), 3);
                 if (s.Substring(0, 1).Equals("0"))
                 {
                     MessageBox.Show(s.Substring(1), "运行出错");
@@ -511,7 +510,7 @@ namespace 软件运行平台
                 ListViewItem item2 = this.lvSoftware.SelectedItems[0];
                 string SoftID = item2.Tag.ToString();
                 string SoftName = item2.Text;
-                string s = RequestReturn.SocketCommandRetry("UserBuySoft", PublicFunc.CreateArgs(new string[] { PublicFunc.SeriesID, SoftID, SoftName, soft_days, pay_price, PublicFunc.AgentUserID, PublicFunc.UserID, PublicFunc.AUID }), 3);
+                string s = RequestReturn.SocketCommandRetry("UserBuySoft", PublicFunc.CreateArgs(PublicFunc.SeriesID, SoftID, SoftName, soft_days, pay_price, PublicFunc.AgentUserID, PublicFunc.UserID, PublicFunc.AUID), 3);
                 if (s.Substring(0, 1).Equals("0"))
                 {
                     MessageBox.Show(s.Substring(1), "访问出错");
@@ -584,11 +583,11 @@ namespace 软件运行平台
             // series.
             if (SoftID == 1 || SoftID == 365)
             {
-                s = RequestReturn.SocketCommandRetry("GetUserSoftAccreditEndTime", PublicFunc.CreateArgs(new string[] { PublicFunc.SeriesID, SoftID.ToString(), PublicFunc.UserID }), 3);
+                s = RequestReturn.SocketCommandRetry("GetUserSoftAccreditEndTime", PublicFunc.CreateArgs(PublicFunc.SeriesID, SoftID.ToString(), PublicFunc.UserID), 3);
             }
             else
             {
-                s = RequestReturn.SocketCommandRetry("GetUserSoftAccreditEndTime", PublicFunc.CreateArgs(new string[] { "", SoftID.ToString(), PublicFunc.UserID }), 3);
+                s = RequestReturn.SocketCommandRetry("GetUserSoftAccreditEndTime", PublicFunc.CreateArgs("", SoftID.ToString(), PublicFunc.UserID), 3);
             }
             // On an error reply the panels keep their previous visibility and contents.
             if (s.Substring(0, 1).Equals("0"))
@@ -669,7 +668,7 @@ namespace 软件运行平台
             string command = "GetNewMessageCount";
             string s;
             // Makes a single attempt; the next tick retries.
-            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(new string[] { PublicFunc.UserID }), 1);
+            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(PublicFunc.UserID), 1);
             // Cleared as soon as the reply is in, before parsing, so the next tick may query
             // again.
             this.isCheckMsg = false;  
