@@ -51,8 +51,7 @@ namespace 软件运行平台
                     if(解析后的IP地址.Equals(""))
                     {
                         System.Net.IPAddress[] IPArray = System.Net.Dns.GetHostAddresses(Web域名);
-                        System.Net.IPAddress address = IPArray[0];
-                        解析后的IP地址 = address.ToString();
+                        解析后的IP地址 = IPArray[0].ToString();
                     }
 
                     Service.Url = SoftWebServicesIP.Replace(Web域名, 解析后的IP地址);
@@ -71,8 +70,7 @@ namespace 软件运行平台
                     Service.Timeout = 100000;
                 }
 
-                string Result = Encoding.BigEndianUnicode.GetString(Service.SendListen(Encoding.BigEndianUnicode.GetBytes(cmdName), Encoding.BigEndianUnicode.GetBytes(paraValue)));
-                return Result;
+                return Encoding.BigEndianUnicode.GetString(Service.SendListen(Encoding.BigEndianUnicode.GetBytes(cmdName), Encoding.BigEndianUnicode.GetBytes(paraValue)));
             }
             catch (System.Exception Ex)
             {

@@ -32,8 +32,7 @@ namespace 软件运行平台
 
         public bool GetLoginUserSoftRunList(string AgentUserID, string SeriesID)
         {
-            string command = "IsAgentUserID";
-            string s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(PublicFunc.UserID), 3);
+            string s = RequestReturn.SocketCommandRetry("IsAgentUserID", PublicFunc.CreateArgs(PublicFunc.UserID), 3);
             // The "0" test must come before the "10" test, since both start with '0'. Every reply
             // needs at least two characters for these checks.
             if (s.Substring(0, 1).Equals("0"))
@@ -65,8 +64,7 @@ namespace 软件运行平台
                 this.llabMessage.Visible = false;
             }
 
-            command = "GetSoftMemo";
-            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs("0"), 3);
+            s = RequestReturn.SocketCommandRetry("GetSoftMemo", PublicFunc.CreateArgs("0"), 3);
             if (s.Substring(0, 1).Equals("0"))
             {
                 MessageBox.Show(s.Substring(1), "访问出错");
@@ -84,8 +82,7 @@ namespace 软件运行平台
                 this.txtMemo.Text = s.Substring(2).Replace("\r", "").Replace("{13}", "\r\n");
             }
 
-            command = "GetLoginUserSoftRunList";
-            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(AgentUserID, SeriesID, PublicFunc.UserID), 3);
+            s = RequestReturn.SocketCommandRetry("GetLoginUserSoftRunList", PublicFunc.CreateArgs(AgentUserID, SeriesID, PublicFunc.UserID), 3);
             if (s.Substring(0, 1).Equals("0"))
             {
                 MessageBox.Show(s.Substring(1), "访问出错");
@@ -136,9 +133,8 @@ namespace 软件运行平台
             }
             else
             {
-                string fileVersion = sm.SoftVersion;
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(softPath);
-                if (!fileVersion.Equals(versionInfo.FileVersion))
+                if (!sm.SoftVersion.Equals(versionInfo.FileVersion))
                 {
                     yn = true;
                 }
@@ -665,10 +661,8 @@ namespace 软件运行平台
         /// </summary>
         private void GetNewMessageCount()
         {          
-            string command = "GetNewMessageCount";
-            string s;
             // Makes a single attempt; the next tick retries.
-            s = RequestReturn.SocketCommandRetry(command, PublicFunc.CreateArgs(PublicFunc.UserID), 1);
+            string s = RequestReturn.SocketCommandRetry("GetNewMessageCount", PublicFunc.CreateArgs(PublicFunc.UserID), 1);
             // Cleared as soon as the reply is in, before parsing, so the next tick may query
             // again.
             this.isCheckMsg = false;  
