@@ -214,7 +214,7 @@ namespace SoftUpdate
             {
                 if (System.IO.File.Exists(StrFileName))
                 {
-                    fs = System.IO.File.OpenWrite(StrFileName); ;
+                    fs = System.IO.File.OpenWrite(StrFileName);
                     StartPos = fs.Length;
                     fs.Seek(StartPos, System.IO.SeekOrigin.Current); //移动文件流中的当前指针 
                 }
@@ -310,7 +310,7 @@ namespace SoftUpdate
                 //显示用时间相关变量
                 long TimeOther = System.DateTime.Now.Ticks;//存储当前时间
                 int osize = st.Read(by, 0, 1024); //从流中读取1K的字节流
-                int temp = 0;
+                int blockCount = 0;
                 //定位速度
                 DownSpeed = 0;
 
@@ -319,18 +319,18 @@ namespace SoftUpdate
                     if (PublicFunc.UserStop)
                         break;
                     StartPos = StartPos + osize;
-                    temp++;
+                    blockCount++;
                     //计算速度相关变量
                     decimal dSpeed;
                     long dTimeOther = System.DateTime.Now.Ticks;
-                    if ((dTimeOther - TimeOther) >= 10000000)
+                    if ((dTimeOther - TimeOther) >= TimeSpan.TicksPerSecond)
                     {   //计算速度
-                        dSpeed = (temp / decimal.Add((decimal)(dTimeOther - TimeOther - 10000000) / 10000000, 1));
+                        dSpeed = (blockCount / decimal.Add((decimal)(dTimeOther - TimeOther - TimeSpan.TicksPerSecond) / TimeSpan.TicksPerSecond, 1));
                         DownSpeed = dSpeed;
                         if (myrp.ContentLength > 0)
                             CompletePercent = (decimal)StartPos / fileLength;
                         TimeOther = System.DateTime.Now.Ticks;
-                        temp = 0;
+                        blockCount = 0;
                     }
                     fs.Write(by, 0, osize);
                     osize = st.Read(by, 0, 1024);
