@@ -95,15 +95,15 @@ namespace 软件运行平台
             }
             // One row per '\n', fields split by tab: ID, name, licence status. Every row needs at
             // least three fields; empty rows are skipped. The ID is kept in Tag for later commands.
-            string[] spstr = s.Substring(2).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] rows = s.Substring(2).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             this.lvSoftware.Items.Clear();
             this.lvSoftware.BeginUpdate();
-            for (int i = 0; i < spstr.Length; i++)
+            for (int i = 0; i < rows.Length; i++)
             {
-                string[] strArray2 = spstr[i].Split('\t');
-                ListViewItem item = this.lvSoftware.Items.Add(strArray2[1]);
-                item.SubItems.Add(strArray2[2]);
-                item.Tag = strArray2[0];
+                string[] fields = rows[i].Split('\t');
+                ListViewItem item = this.lvSoftware.Items.Add(fields[1]);
+                item.SubItems.Add(fields[2]);
+                item.Tag = fields[0];
             }
             this.lvSoftware.EndUpdate();
             return true;
@@ -126,17 +126,17 @@ namespace 软件运行平台
                 MessageBox.Show("运行软件\"" + SoftName + "\"时出错\n\n启动文件路径无效");
                 return;
             }
-            bool yn = false;
+            bool needDownload = false;
             if (!File.Exists(softPath))
             {
-                yn = true;
+                needDownload = true;
             }
             else
             {
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(softPath);
                 if (!sm.SoftVersion.Equals(versionInfo.FileVersion))
                 {
-                    yn = true;
+                    needDownload = true;
                 }
                 else
                 {
@@ -157,7 +157,7 @@ namespace 软件运行平台
                 }
             }
 
-            if (yn)
+            if (needDownload)
             {
                 // The download gets the same argument string that a direct launch would use.
                 PublicFunc.SoftDownload(SoftID, SoftName, sm, soft_args);
@@ -434,11 +434,11 @@ namespace 软件运行平台
 
         private void btnChangePassword_Click(object sender, EventArgs e)
         {
-            ChangePassword password = new ChangePassword();
-            password.ShowDialog();
-            if (password.OK)
+            ChangePassword changePassword = new ChangePassword();
+            changePassword.ShowDialog();
+            if (changePassword.OK)
             {
-                string s = RequestReturn.SocketCommandRetry("ChangePassword", PublicFunc.CreateArgs(PublicFunc.UserID, password.Args), 3);
+                string s = RequestReturn.SocketCommandRetry("ChangePassword", PublicFunc.CreateArgs(PublicFunc.UserID, changePassword.Args), 3);
                 if (s.Substring(0, 1).Equals("0"))
                 {
                     MessageBox.Show(s.Substring(1), "运行出错");
@@ -503,9 +503,9 @@ namespace 软件运行平台
             if (!soft_days.Equals(""))
             {
                 // The buy panel is only visible while a program is selected, so a row exists here.
-                ListViewItem item2 = this.lvSoftware.SelectedItems[0];
-                string SoftID = item2.Tag.ToString();
-                string SoftName = item2.Text;
+                ListViewItem softItem = this.lvSoftware.SelectedItems[0];
+                string SoftID = softItem.Tag.ToString();
+                string SoftName = softItem.Text;
                 string s = RequestReturn.SocketCommandRetry("UserBuySoft", PublicFunc.CreateArgs(PublicFunc.SeriesID, SoftID, SoftName, soft_days, pay_price, PublicFunc.AgentUserID, PublicFunc.UserID, PublicFunc.AUID), 3);
                 if (s.Substring(0, 1).Equals("0"))
                 {
