@@ -94,11 +94,11 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P1_AnotherPlatformVersionHandsOverToSoftUpdate()
+    public void AnotherPlatformVersionHandsOverToSoftUpdate()
     {
         // A platform folder of its own, and a server whose platform is version 1.0.0.1, made of
         // the stand-in program.
-        string dir = Path.Combine(Path.GetTempPath(), "platform p1"), www = Path.Combine(dir, "www");
+        string dir = Path.Combine(Path.GetTempPath(), "platform update"), www = Path.Combine(dir, "www");
         if (Directory.Exists(dir))
             Directory.Delete(dir, true);
         Directory.CreateDirectory(www + "/0");
@@ -124,7 +124,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P2_AgentAndSeriesComeFromUserDat()
+    public void AgentAndSeriesComeFromUserDat()
     {
         if (Child.Elsewhere()) return;
         With("User.dat", null, () =>
@@ -146,7 +146,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P3_MachineIDIsFetchedOnceAndKept()
+    public void MachineIDIsFetchedOnceAndKept()
     {
         if (Child.Elsewhere()) return;
         Registry.CurrentUser.CreateSubKey("Software\\telnovio").DeleteValue("AUID", false);
@@ -162,7 +162,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P4_AgentDetailsMakeTheBannerAndTitle()
+    public void AgentDetailsMakeTheBannerAndTitle()
     {
         if (Child.Elsewhere()) return;
         jbMain main = LogIn("li", "654321");
@@ -172,7 +172,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P5_LoginOpensTheProgramListMemoAndMessageCount()
+    public void LoginOpensTheProgramListMemoAndMessageCount()
     {
         if (Child.Elsewhere()) return;
         Login login = Start();
@@ -192,7 +192,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P6_SelectingAProgramShowsItsLicenceAndPrices()
+    public void SelectingAProgramShowsItsLicenceAndPrices()
     {
         if (Child.Elsewhere()) return;
         jbMain main = LogIn("li", "654321");
@@ -208,7 +208,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P7_RunDownloadsAProgramOnceThenStartsIt()
+    public void RunDownloadsAProgramOnceThenStartsIt()
     {
         if (Child.Elsewhere()) return;
         string dir = Path.Combine(Child.Folder, "1");
@@ -230,7 +230,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P8_BuyingShowsTheTradeNumberAndPaymentAddress()
+    public void BuyingShowsTheTradeNumberAndPaymentAddress()
     {
         if (Child.Elsewhere()) return;
         jbMain main = LogIn("li", "654321");
@@ -255,7 +255,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P9_ChangePasswordNeedsTheOldOneAndHolds()
+    public void ChangePasswordNeedsTheOldOneAndHolds()
     {
         if (Child.Elsewhere()) return;
         jbMain main = LogIn("li", "654321");
@@ -271,7 +271,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P10_ProgramDescriptionShowsInSoftMemo()
+    public void ProgramDescriptionShowsInSoftMemo()
     {
         if (Child.Elsewhere()) return;
         jbMain main = LogIn("li", "654321");
@@ -283,7 +283,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P11_MessagesListOpenAndAreCountedAsRead()
+    public void MessagesListOpenAndAreCountedAsRead()
     {
         if (Child.Elsewhere()) return;
         jbMain main = LogIn("zhang", "123456");
@@ -313,7 +313,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void P12_ServerErrorsShowTheirMessageAndStopStartUp()
+    public void ServerErrorsShowTheirMessageAndStopStartUp()
     {
         if (Child.Elsewhere()) return;
         With("ip.dat", "localhost:5099", () =>

@@ -35,28 +35,28 @@ public class SoftUpdateTests
     }
 
     [Fact]
-    public void U1_DownloadsTheListIntoTheTargetThenStartsItsLastFile()
+    public void DownloadsTheListIntoTheTargetThenStartsItsLastFile()
     {
-        string target = Target("u1");
-        List("u1.txt", "doc/readme.txt", "empty.dat", "StandIn.exe");
-        var (exit, output) = Update($"{Down} {target.Replace(" ", "<jb>")} 进销存管理 u1.txt first second");
+        string target = Target("download");
+        List("download.txt", "doc/readme.txt", "empty.dat", "StandIn.exe");
+        var (exit, output) = Update($"{Down} {target.Replace(" ", "<jb>")} 进销存管理 download.txt first second");
         Assert.True(exit == 0, output);
         string[] args = Child.Until(() => File.Exists(target + "/args.txt") ? File.ReadAllLines(target + "/args.txt") : null);
         Assert.Equal(new[] { "first", "second" }, args);
         Assert.Equal(File.ReadAllText(Www + "/7/doc/readme.txt"), File.ReadAllText(target + "/doc/readme.txt"));
         Assert.Equal(0, new FileInfo(target + "/empty.dat").Length);
-        Assert.False(File.Exists(Child.Folder + "/u1.txt"));
-        Assert.False(Directory.Exists(Child.Folder + "/u1"));
+        Assert.False(File.Exists(Child.Folder + "/download.txt"));
+        Assert.False(Directory.Exists(Child.Folder + "/download"));
     }
 
     /// <summary>Updates from that server with the first 6 bytes of doc/readme.txt already there.</summary>
     static byte[] Resume(string down)
     {
-        string target = Target("u2");
-        List("u2.txt", "doc/readme.txt", "StandIn.exe");
-        Directory.CreateDirectory(Child.Folder + "/u2");
-        File.WriteAllText(Child.Folder + "/u2/readme.txt.jb", "resume");
-        var (exit, output) = Update($"{down} {target.Replace(" ", "<jb>")} 进销存管理 u2.txt");
+        string target = Target("resume");
+        List("resume.txt", "doc/readme.txt", "StandIn.exe");
+        Directory.CreateDirectory(Child.Folder + "/resume");
+        File.WriteAllText(Child.Folder + "/resume/readme.txt.jb", "resume");
+        var (exit, output) = Update($"{down} {target.Replace(" ", "<jb>")} 进销存管理 resume.txt");
         Assert.True(exit == 0, output);
         return File.ReadAllBytes(target + "/doc/readme.txt");
     }
@@ -89,7 +89,7 @@ public class SoftUpdateTests
     }
 
     [Fact]
-    public void U2_ResumesAPartDownloadedFile()
+    public void ResumesAPartDownloadedFile()
     {
         byte[] served = File.ReadAllBytes(Www + "/7/doc/readme.txt");
         // Only the bytes after the part already there were asked for.
@@ -113,11 +113,11 @@ public class SoftUpdateTests
     }
 
     [Fact]
-    public void U3_PauseStopsTheDownloadAndContinueFinishesIt()
+    public void PauseStopsTheDownloadAndContinueFinishesIt()
     {
         if (Child.Elsewhere()) return;
-        string target = Target("u3");
-        SoftDownload form = StartOnMissingFile(target, "u3.txt");
+        string target = Target("pause");
+        SoftDownload form = StartOnMissingFile(target, "pause.txt");
         Button pause = Child.Field<Button>(form, "btn暂停下载");
         Child.On(form, () => { pause.PerformClick(); return pause.Text; });
         Assert.Equal("继续下载", Child.On(form, () => pause.Text));
@@ -137,26 +137,26 @@ public class SoftUpdateTests
     }
 
     [Fact]
-    public void U4_CancelClosesTheWindow()
+    public void CancelClosesTheWindow()
     {
         if (Child.Elsewhere()) return;
-        SoftDownload form = StartOnMissingFile(Target("u4"), "u4.txt");
+        SoftDownload form = StartOnMissingFile(Target("cancel"), "cancel.txt");
         Child.Post(form, Child.Field<Button>(form, "btn取消下载").PerformClick);
         Child.Until(() => form.IsDisposed || !Application.OpenForms.Cast<Form>().Contains(form));
     }
 
     [Fact]
-    public void U5_ErrorsEndOrRetry()
+    public void ErrorsEndOrRetry()
     {
         if (Child.Elsewhere()) return;
         // Fewer than four arguments: Main ends at once, showing nothing.
         typeof(SoftDownload).Assembly.EntryPoint.Invoke(null, new object[] { new[] { Down, "x", "y" } });
         // A missing list file.
-        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { Down, Target("u5"), "y", "missing.txt" });
+        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { Down, Target("errors"), "y", "missing.txt" });
         Assert.Equal("软件更新目录下的文件下载清单不存在", Child.Message());
         // An unreachable server: the error line shows, and the window stays to retry.
-        List("u5.txt", "StandIn.exe");
-        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { "http://localhost:5099/down", Target("u5"), "y", "u5.txt" });
+        List("errors.txt", "StandIn.exe");
+        Child.Start(typeof(SoftDownload).Assembly, (object)new[] { "http://localhost:5099/down", Target("errors"), "y", "errors.txt" });
         SoftDownload form = Child.Form<SoftDownload>();
         TextBox error = Child.Field<TextBox>(form, "txt显示出错信息");
         Child.Until(() => Child.On(form, () => error.Text) != "");
