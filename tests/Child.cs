@@ -102,8 +102,9 @@ public static class Child
     {
         T form = Until(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible));
         Kept(form);
-        // Returns once the UI thread is done showing it, its Load included.
-        On(form, () => true);
+        // Returns once its Load has run; Mono's Form marks that in IsLoaded.
+        PropertyInfo loaded = typeof(Form).GetProperty("IsLoaded", BindingFlags.Instance | BindingFlags.NonPublic);
+        Until(() => On(form, () => (bool)loaded.GetValue(form)));
         return form;
     }
 
